@@ -88,7 +88,14 @@ namespace Microsoft.Office.Interop.Excel
 
         public Range this[int row, int column] => new Range(cells.Cell(row, column).AsRange(), 1);
 
-        public object Value2 => cells.FirstCell().Value.IsBlank ? null : (object)cells.FirstCell().Value;
+        public object Value2
+        {
+            get
+            {
+                var value = cells.FirstCell().Value;
+                return value.IsBlank ? null : (object)value;
+            }
+        }
 
         public string Text => cells.FirstCell().GetFormattedString();
     }
