@@ -96,9 +96,9 @@ namespace ExcelToCSV
                         for (int cellIdx = 0; cellIdx < line.Count; ++cellIdx)
                         {
                             line[cellIdx] = line[cellIdx].Trim();
-                            if (line[cellIdx].StartsWith("\"") && line[cellIdx].EndsWith("\""))
+                            if (line[cellIdx].Length > 1 && line[cellIdx].StartsWith("\"") && line[cellIdx].EndsWith("\""))
                                 continue;
-                            line[cellIdx] = $"\"{line[cellIdx]}\"";
+                            line[cellIdx] = $"\"{line[cellIdx].Replace("\"", "\"\"")}\"";
                         }
                         writer.WriteLine(string.Join(",", line));
                         progIterator += line.Count;

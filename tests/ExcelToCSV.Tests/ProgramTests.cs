@@ -38,10 +38,14 @@ namespace ExcelToCSV.Tests
                     sheet.Cell("C2").Value = "Amount";
                     sheet.Cell("D2").Value = "Empty";
                     sheet.Cell("E2").Value = "Quote";
+                    sheet.Cell("F2").Value = "Inch";
+                    sheet.Cell("G2").Value = "Mark";
                     sheet.Cell("B3").Value = "  Ann  ";
                     sheet.Cell("C3").Value = 1234.5;
                     sheet.Cell("C3").Style.NumberFormat.Format = "#,##0.00";
                     sheet.Cell("E3").Value = "\"as is\"";
+                    sheet.Cell("F3").Value = "5\" pipe, steel";
+                    sheet.Cell("G3").Value = "\"";
                     workbook.AddWorksheet("Other").Cell("A1").Value = "not converted";
                     workbook.SaveAs(workbookPath);
                 }
@@ -49,7 +53,7 @@ namespace ExcelToCSV.Tests
 
                 ConvertAll();
 
-                Assert.Equal(new[] { "\"Name\",\"Amount\",\"Empty\",\"Quote\"", "\"Ann\",\"1,234.50\",\"\",\"as is\"" }, File.ReadAllLines(textPath));
+                Assert.Equal(new[] { "\"Name\",\"Amount\",\"Empty\",\"Quote\",\"Inch\",\"Mark\"", "\"Ann\",\"1,234.50\",\"\",\"as is\",\"5\"\" pipe, steel\",\"\"\"\"" }, File.ReadAllLines(textPath));
                 Assert.Equal("older", File.ReadAllText(textPath + ".old"));
             }
             finally
