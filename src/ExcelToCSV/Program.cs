@@ -11,7 +11,7 @@ namespace ExcelToCSV
     {
         static int CalculateProgress(int currentProgressIndex, int columnCount, int rowCount)
         {
-            return (int)((float)currentProgressIndex / (float)(columnCount* rowCount*2) * 100.0f);
+            return (int)((float)currentProgressIndex / (columnCount* rowCount*2) * 100.0f);
         }
 
         static string[] GetExcelFilePaths()
